@@ -508,10 +508,12 @@ namespace InstallHelper
 
       private static void Log(string strMsg, params object[] aclsParams)
       {
+         Trace.WriteLine(string.Format(strMsg, aclsParams));
       }
 
       private static void LogException(Exception clsExcpt)
       {
+         Log("{0}", clsExcpt);
       }
 
       private bool IsDPInstSuccess(int nExitCode)
