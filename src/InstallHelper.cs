@@ -1042,6 +1042,8 @@ namespace InstallHelper
                         Log("SetNamedSecurityInfo Ownership error: {0}", nResult);
                      }
                   }
+
+                  WinAPI.CloseHandle(hToken);
                }
                else
                {
@@ -1109,17 +1111,23 @@ namespace InstallHelper
                               bIsRapiDllOpenAccessAdded = true;
                            }
                         }
+
+                        WinAPI.LocalFree(pstcRapiDllACL);
                      }
                      else
                      {
                         Log("SetEntriesInAcl error: {0}", nResult);
                      }
+
+                     WinAPI.FreeSid(pstcAdminSID);
                   }
+
+                  WinAPI.FreeSid(pstcEveryoneSID);
                }
             }
 
-            // Only this SID was allocated with AllocHGlobal, so only it is freed with FreeHGlobal
-            // here.
+            // Only this SID was allocated with AllocHGlobal, so it is freed with FreeHGlobal here;
+            // the SIDs from AllocateAndInitializeSid are freed with FreeSid above.
             if (pstcTrustedInstallerSID != IntPtr.Zero)
             {
                Marshal.FreeHGlobal(pstcTrustedInstallerSID);
