@@ -810,10 +810,10 @@ namespace InstallHelper
          {
             try
             {
-               SecurityIdentifier strstcSID = new SecurityIdentifier("S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464");
+               SecurityIdentifier clsTrustedInstallerSID = new SecurityIdentifier("S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464");
 
-               byte[] baSID = new byte[strstcSID.BinaryLength];
-               strstcSID.GetBinaryForm(baSID, 0);
+               byte[] baSID = new byte[clsTrustedInstallerSID.BinaryLength];
+               clsTrustedInstallerSID.GetBinaryForm(baSID, 0);
 
                // The SID bytes are copied to unmanaged memory because the ACL APIs take a raw SID
                // pointer. The caller owns the block and must release it with FreeHGlobal.
