@@ -848,7 +848,7 @@ namespace InstallHelper
                if (!WinAPI.AllocateAndInitializeSid(
                   ref SIDAuthWorld,
                   1,
-                  (uint)WinAPI.SECURITY_WORLD_RID,
+                  WinAPI.SECURITY_WORLD_RID,
                   0, 0, 0, 0, 0, 0, 0,
                   out pSIDEveryone))
                {
@@ -880,8 +880,8 @@ namespace InstallHelper
                if (!WinAPI.AllocateAndInitializeSid(
                   ref SIDAuthNT,
                   2,
-                  (uint)WinAPI.SECURITY_BUILTIN_DOMAIN_RID,
-                  (uint)WinAPI.DOMAIN_ALIAS_RID_ADMINS,
+                  WinAPI.SECURITY_BUILTIN_DOMAIN_RID,
+                  WinAPI.DOMAIN_ALIAS_RID_ADMINS,
                   0, 0, 0, 0, 0, 0,
                   out pSIDAdmin))
                {
